@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using UoClientSDK.Network.Encryption;
 using System.Threading;
 using UoClientSDK.Network.ServerPackets;
 using UoClientSDK.Network.ClientPackets;
@@ -14,7 +13,7 @@ namespace UoClientSDK
     /// Polls one shard by connecting as the admin client and sending a single status request, then
     /// disconnecting after a reply or after Timeout.
     /// </summary>
-    class ShardPoller : Client
+    public class ShardPoller : Client
     {
         public struct PollResult
         {

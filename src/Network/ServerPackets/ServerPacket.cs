@@ -1,0 +1,6 @@
+namespace UoClientSDK.Network.ServerPackets
+{
+    public abstract class ServerPacket
+    {
+    }
+}
