@@ -144,6 +144,7 @@ namespace UoClientSDK
 
         private async void ShardPoller_OnConnected(string server, int port)
         {
+            this.ctsTimeout = new CancellationTokenSource();
             // The seed goes out before the status request.
             this.SendSeed();
 

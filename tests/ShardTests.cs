@@ -127,6 +127,31 @@ public class ShardTests
     }
 
     [Fact]
+    public async Task SamePollerPollsAgain()
+    {
+        var listener = Listen();
+        var reply = Encoding.ASCII.GetBytes("XShard, Name=Test, Clients=2\0");
+        var poller = new ShardPoller();
+        var invalid = false;
+        poller.OnInvalidResponse += () => invalid = true;
+        for (var i = 0; i < 2; i++)
+        {
+            var served = Serve(listener, 8, reply);
+            var result = new TaskCompletionSource<ShardPoller.PollResult>();
+            ShardPoller.PollResultEvent onResult = r => result.TrySetResult(r);
+            poller.OnPollResult += onResult;
+
+            poller.BeginPollShard("127.0.0.1", Port(listener));
+
+            Assert.Equal(1, (await result.Task.WaitAsync(Wait)).Clients);
+            await served.WaitAsync(Wait);
+            poller.OnPollResult -= onResult;
+        }
+        Assert.False(invalid);
+        listener.Stop();
+    }
+
+    [Fact]
     public async Task LoginSendsSeedAndThe62BytePacket()
     {
         var listener = Listen();
