@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -56,7 +55,7 @@ namespace UoClientSDK
                 int read;
                 while ((read = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                 {
-                    var data = buffer.Take(read).ToArray();
+                    var data = buffer.AsSpan(0, read).ToArray();
                     if (!this.Handlers.Handle(data) && this.OnUnknownPacket != null)
                         this.OnUnknownPacket(Encoding.ASCII.GetString(data), data);
                 }
