@@ -145,6 +145,7 @@ namespace UoClientSDK
         private async void ShardPoller_OnConnected(string server, int port)
         {
             this.ctsTimeout = new CancellationTokenSource();
+            this.ResponseReceived = false;
             // The seed goes out before the status request.
             this.SendSeed();
 
@@ -152,7 +153,6 @@ namespace UoClientSDK
                 this.Send( new AdminRequestUOGStatusCompact( this.Version ) );
             else
                 this.Send(new AdminRequestUOGStatus(this.Version));
-            this.ResponseReceived = false;
             try
             {
                 // A reply cancels this token, so the wait ends early and the cancellation
@@ -177,8 +177,8 @@ namespace UoClientSDK
             this.Server = hostname;
             this.Port = port;
 
-            this.ConnectToServer(hostname, port);
             this.UseCompactInfo = RequestCompact;
+            this.ConnectToServer(hostname, port);
         }
         public string Server { get; private set; }
         public int Port { get; private set; }
