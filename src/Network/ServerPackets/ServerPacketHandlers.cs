@@ -25,14 +25,11 @@ namespace UoClientSDK.Network.ServerPackets
         public ServerPacketHandlers(ClientVersion version)
         {
             if (version == ClientVersion.vAdminClient)
-                this.Register(0x51, buffer => new UOGStatusCompact(buffer));
-        }
-
-        private void Register<T>(byte id, Func<byte[], T> read) where T : ServerPacket
-        {
-            var handler = new PacketHandler<T>();
-            this.handlers[typeof(T)] = handler;
-            this.readers[id] = buffer => handler.Raise(read(buffer));
+            {
+                var handler = new PacketHandler<UOGStatusCompact>();
+                this.handlers[typeof(UOGStatusCompact)] = handler;
+                this.readers[0x51] = buffer => handler.Raise(new UOGStatusCompact(buffer));
+            }
         }
 
         public PacketHandler<T> GetHandler<T>() where T : ServerPacket
